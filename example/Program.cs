@@ -11,7 +11,7 @@ namespace ComponentSpace.RegistryToolkit.Example
 		{
 			try
 			{
-				uint hKey = Win32.OpenKey(Win32.GetBaseKey("HKEY_CURRENT_USER"), "Software\\RegistryToolkit\\Example", Win32.KEY_ALL);
+				IntPtr hKey = Win32.OpenKey(Win32.GetBaseKey("HKEY_CURRENT_USER"), "Software\\RegistryToolkit\\Example", Win32.KEY_ALL);
 
 				Win32.SetValueData(hKey, "Name", Win32.REG_SZ, "Registry Toolkit");
 				Win32.SetValueData(hKey, "Count", Win32.REG_DWORD, 42);

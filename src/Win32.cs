@@ -13,13 +13,13 @@ namespace ComponentSpace.RegistryToolkit
 	{
 		// Registry base keys.
 
-		internal const uint HKEY_CLASSES_ROOT	= 0x80000000;
-		internal const uint HKEY_CURRENT_USER	= 0x80000001;
-		internal const uint HKEY_LOCAL_MACHINE	= 0x80000002;
-		internal const uint HKEY_USERS			= 0x80000003;
-		internal const uint HKEY_PERFORMANCE_DATA	= 0x80000004;
-		internal const uint HKEY_CURRENT_CONFIG	= 0x80000005;
-		internal const uint HKEY_DYN_DATA		= 0x80000006;
+		internal static readonly IntPtr HKEY_CLASSES_ROOT	= new IntPtr(unchecked((int)0x80000000));
+		internal static readonly IntPtr HKEY_CURRENT_USER	= new IntPtr(unchecked((int)0x80000001));
+		internal static readonly IntPtr HKEY_LOCAL_MACHINE	= new IntPtr(unchecked((int)0x80000002));
+		internal static readonly IntPtr HKEY_USERS			= new IntPtr(unchecked((int)0x80000003));
+		internal static readonly IntPtr HKEY_PERFORMANCE_DATA	= new IntPtr(unchecked((int)0x80000004));
+		internal static readonly IntPtr HKEY_CURRENT_CONFIG	= new IntPtr(unchecked((int)0x80000005));
+		internal static readonly IntPtr HKEY_DYN_DATA		= new IntPtr(unchecked((int)0x80000006));
 
 		// Registry subkey access modes.
 
@@ -67,19 +67,19 @@ namespace ComponentSpace.RegistryToolkit
 
 		[DllImport("advapi32.dll", EntryPoint="RegOpenKeyEx", CharSet=CharSet.Auto)]
 		internal static extern int RegOpenKeyEx(
-			uint				hKey,
+			IntPtr				hKey,
 			string				lpSubKey,
 			uint				ulOptions,
 			uint				samDesired,
-			out uint			phKey);
+			out IntPtr			phKey);
 
 		[DllImport("advapi32.dll", EntryPoint="RegCloseKey", CharSet=CharSet.Auto)]
 		internal static extern int RegCloseKey(
-			uint				hKey);
+			IntPtr				hKey);
 
 		[DllImport("advapi32.dll", EntryPoint="RegSetValueEx", CharSet=CharSet.Auto)]
 		internal static extern int RegSetValueEx(
-			uint				hKey,
+			IntPtr				hKey,
 			string				lpValueName,
 			uint				Reserved,
 			uint				dwType,
@@ -88,39 +88,39 @@ namespace ComponentSpace.RegistryToolkit
 
 		[DllImport("advapi32.dll", EntryPoint="RegQueryValueEx", CharSet=CharSet.Auto)]
 		internal static extern int RegQueryValueEx(
-			uint				hKey,
+			IntPtr				hKey,
 			string				lpValueName,
-			uint				lpReserved,
+			IntPtr				lpReserved,
 			out uint			lpType,
 		    byte[]				lpData,
 			ref	uint			lpcbData);
 
 		[DllImport("advapi32.dll", EntryPoint="RegNotifyChangeKeyValue", CharSet=CharSet.Auto)]
 		internal static extern int RegNotifyChangeKeyValue(
-			uint				hKey,
+			IntPtr				hKey,
 			bool				bWatchSubtree,
 			uint				dwNotifyFilter,
-			uint				hEvent,
+			IntPtr				hEvent,
 			bool				fAsynchronous);
 
 		[DllImport("kernel32.dll", EntryPoint="CreateEvent", CharSet=CharSet.Auto)]
-		internal static extern uint CreateEvent(
-			uint				lpEventAttributes,
+		internal static extern IntPtr CreateEvent(
+			IntPtr				lpEventAttributes,
 			bool				bManualReset,
 			bool				bInitialState,
 			string				lpName);
 
 		[DllImport("kernel32.dll", EntryPoint="SetEvent", CharSet=CharSet.Auto)]
 		internal static extern int SetEvent(
-			uint				hEvent);
+			IntPtr				hEvent);
 
 		[DllImport("kernel32.dll", EntryPoint="CloseHandle", CharSet=CharSet.Auto)]
 		internal static extern int CloseHandle(
-			uint				hObject);
+			IntPtr				hObject);
 
 		[DllImport("kernel32.dll", EntryPoint="WaitForSingleObject", CharSet=CharSet.Auto)]
 		internal static extern int WaitForSingleObject(
-			uint				hHandle,
+			IntPtr				hHandle,
 			uint				dwMilliseconds);
 
 		/// <summary>
@@ -135,7 +135,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// </summary>
 		/// <param name="baseKeyName">Base key name.</param>
 		/// <returns>Base key handle.</returns>
-		internal static uint GetBaseKey(string baseKeyName)
+		internal static IntPtr GetBaseKey(string baseKeyName)
 		{
 			switch (baseKeyName)
 			{
@@ -158,9 +158,9 @@ namespace ComponentSpace.RegistryToolkit
 		/// <param name="subKeyName">Subkey name.</param>
 		/// <param name="accessMode">Access level.</param>
 		/// <returns>Subkey handle.</returns>
-		internal static uint OpenKey(uint hBaseKey, string subKeyName, uint accessMode)
+		internal static IntPtr OpenKey(IntPtr hBaseKey, string subKeyName, uint accessMode)
 		{
-			uint hSubKey;
+			IntPtr hSubKey;
 
 			int result = RegOpenKeyEx(
 				hBaseKey, 
@@ -184,7 +184,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// Close the registry key.
 		/// </summary>
 		/// <param name="hKey">Subkey handle.</param>
-		internal static void CloseKey(uint hKey)
+		internal static void CloseKey(IntPtr hKey)
 		{
 			int result = RegCloseKey(hKey);
 
@@ -204,7 +204,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// <param name="valueName">Value name.</param>
 		/// <param name="valueType">Value type.</param>
 		/// <param name="valueData">Value data.</param>
-		internal static void SetValueData(uint hKey, string valueName, uint valueType, object valueData)
+		internal static void SetValueData(IntPtr hKey, string valueName, uint valueType, object valueData)
 		{
 			SetValueData(hKey, valueName, valueType, ConvertValueData(valueType, valueData));
 		}
@@ -216,7 +216,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// <param name="valueName">Value name.</param>
 		/// <param name="valueType">Value type.</param>
 		/// <param name="valueData">Value data.</param>
-		internal static void SetValueData(uint hKey, string valueName, uint valueType, byte[] valueData)
+		internal static void SetValueData(IntPtr hKey, string valueName, uint valueType, byte[] valueData)
 		{
 			int result = RegSetValueEx(
 				hKey,
@@ -242,7 +242,7 @@ namespace ComponentSpace.RegistryToolkit
 		/// <param name="valueName">Value name.</param>
 		/// <param name="valueType">Value type.</param>
 		/// <returns>Value data.</returns>
-		internal static byte[] GetValueData(uint hKey, string valueName, out uint valueType)
+		internal static byte[] GetValueData(IntPtr hKey, string valueName, out uint valueType)
 		{
 			uint valueDataLength = 0;
 

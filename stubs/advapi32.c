@@ -20,7 +20,10 @@
 
 #define KEY_QUERY_VALUE			0x0001
 #define KEY_SET_VALUE			0x0002
-#define HKEY_CLASSES_ROOT		0x80000000u
+
+/* A key handle is pointer-sized, and the base keys are sign-extended to it, as on Windows. */
+typedef intptr_t HKEY;
+#define HKEY_CLASSES_ROOT		((HKEY)(int32_t)0x80000000)
 
 static const char *baseKeyNames[] =
 {
@@ -38,9 +41,9 @@ typedef struct
 static Key		*keys;
 static uint32_t	keyCount;
 
-static Key *FindKey(uint32_t hKey)
+static Key *FindKey(HKEY hKey)
 {
-	return hKey >= 1 && hKey <= keyCount && keys[hKey - 1].path ? &keys[hKey - 1] : NULL;
+	return hKey >= 1 && hKey <= (HKEY)keyCount && keys[hKey - 1].path ? &keys[hKey - 1] : NULL;
 }
 
 static void ValuePath(char *path, size_t size, const Key *key, const char *valueName)
@@ -48,14 +51,14 @@ static void ValuePath(char *path, size_t size, const Key *key, const char *value
 	snprintf(path, size, "%s/%s", key->path, valueName && *valueName ? valueName : "@");
 }
 
-int RegOpenKeyEx(uint32_t hKey, const char *lpSubKey, uint32_t ulOptions, uint32_t samDesired, uint32_t *phKey)
+int RegOpenKeyEx(HKEY hKey, const char *lpSubKey, uint32_t ulOptions, uint32_t samDesired, HKEY *phKey)
 {
 	char path[4096];
 	struct stat info;
 	const char *root = getenv("REGISTRY_ROOT");
 	Key *parent = FindKey(hKey);
 
-	if (hKey - HKEY_CLASSES_ROOT < sizeof(baseKeyNames) / sizeof(baseKeyNames[0]))
+	if ((uintptr_t)(hKey - HKEY_CLASSES_ROOT) < sizeof(baseKeyNames) / sizeof(baseKeyNames[0]))
 		snprintf(path, sizeof(path), "%s/%s", root ? root : "registry", baseKeyNames[hKey - HKEY_CLASSES_ROOT]);
 	else if (parent)
 		snprintf(path, sizeof(path), "%s", parent->path);
@@ -89,7 +92,7 @@ int RegOpenKeyEx(uint32_t hKey, const char *lpSubKey, uint32_t ulOptions, uint32
 	return 0;
 }
 
-int RegCloseKey(uint32_t hKey)
+int RegCloseKey(HKEY hKey)
 {
 	Key *key = FindKey(hKey);
 
@@ -101,7 +104,7 @@ int RegCloseKey(uint32_t hKey)
 	return 0;
 }
 
-int RegSetValueEx(uint32_t hKey, const char *lpValueName, uint32_t Reserved, uint32_t dwType, const uint8_t *lpData, uint32_t cbData)
+int RegSetValueEx(HKEY hKey, const char *lpValueName, uint32_t Reserved, uint32_t dwType, const uint8_t *lpData, uint32_t cbData)
 {
 	char path[4096];
 	Key *key = FindKey(hKey);
@@ -122,7 +125,7 @@ int RegSetValueEx(uint32_t hKey, const char *lpValueName, uint32_t Reserved, uin
 	return 0;
 }
 
-int RegQueryValueEx(uint32_t hKey, const char *lpValueName, uint32_t lpReserved, uint32_t *lpType, uint8_t *lpData, uint32_t *lpcbData)
+int RegQueryValueEx(HKEY hKey, const char *lpValueName, uint32_t *lpReserved, uint32_t *lpType, uint8_t *lpData, uint32_t *lpcbData)
 {
 	char path[4096];
 	Key *key = FindKey(hKey);

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -13,7 +14,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 		/// <summary>
 		/// Make the key's folder, as regedit would make the key, and open it.
 		/// </summary>
-		private static uint OpenNewKey(string keyName, uint accessMode)
+		private static IntPtr OpenNewKey(string keyName, uint accessMode)
 		{
 			Directory.CreateDirectory(Path.Combine("registry", "HKEY_CURRENT_USER", "Software", "RegistryToolkitTests", keyName));
 			return Win32.OpenKey(Win32.HKEY_CURRENT_USER, "Software\\RegistryToolkitTests\\" + keyName, accessMode);
@@ -27,7 +28,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 
 			for (uint i = 0; i < names.Length; i++)
 			{
-				Assert.Equal(0x80000000 + i, Win32.GetBaseKey(names[i]));
+				Assert.Equal(new IntPtr(unchecked((int)(0x80000000 + i))), Win32.GetBaseKey(names[i]));
 			}
 		}
 
@@ -42,8 +43,8 @@ namespace ComponentSpace.RegistryToolkit.Tests
 		public void KeyAndSubkeyOpenAndClose()
 		{
 			Directory.CreateDirectory(Path.Combine("registry", "HKEY_CURRENT_USER", "Software", "RegistryToolkitTests", "Open", "Sub"));
-			uint hKey = OpenNewKey("Open", Win32.KEY_READ);
-			uint hSubKey = Win32.OpenKey(hKey, "Sub", Win32.KEY_READ);
+			IntPtr hKey = OpenNewKey("Open", Win32.KEY_READ);
+			IntPtr hSubKey = Win32.OpenKey(hKey, "Sub", Win32.KEY_READ);
 
 			Assert.NotEqual(hKey, hSubKey);
 			Win32.CloseKey(hSubKey);
@@ -75,7 +76,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 		[Fact]
 		public void ClosingKeyTwiceThrows()
 		{
-			uint hKey = OpenNewKey("CloseTwice", Win32.KEY_READ);
+			IntPtr hKey = OpenNewKey("CloseTwice", Win32.KEY_READ);
 			Win32.CloseKey(hKey);
 
 			RegistryToolkitException exception = Assert.Throws<RegistryToolkitException>(() => Win32.CloseKey(hKey));
@@ -85,7 +86,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 		[Fact]
 		public void ValuesReadBackAsWritten()
 		{
-			uint hKey = OpenNewKey("Values", Win32.KEY_ALL);
+			IntPtr hKey = OpenNewKey("Values", Win32.KEY_ALL);
 			uint valueType;
 
 			Win32.SetValueData(hKey, "String", Win32.REG_SZ, "Registry Toolkit");
@@ -121,7 +122,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 		[Fact]
 		public void WritingThroughReadOnlyKeyThrows()
 		{
-			uint hKey = OpenNewKey("ReadOnly", Win32.KEY_READ);
+			IntPtr hKey = OpenNewKey("ReadOnly", Win32.KEY_READ);
 
 			RegistryToolkitException exception = Assert.Throws<RegistryToolkitException>(() => Win32.SetValueData(hKey, "Value", Win32.REG_SZ, "text"));
 			Assert.StartsWith("RegSetValueEx failed with return code 5 - ", exception.Message);
@@ -131,7 +132,7 @@ namespace ComponentSpace.RegistryToolkit.Tests
 		[Fact]
 		public void ReadingMissingValueThrows()
 		{
-			uint hKey = OpenNewKey("MissingValue", Win32.KEY_READ);
+			IntPtr hKey = OpenNewKey("MissingValue", Win32.KEY_READ);
 			uint valueType;
 
 			RegistryToolkitException exception = Assert.Throws<RegistryToolkitException>(() => Win32.GetValueData(hKey, "Missing", out valueType));
