@@ -249,7 +249,7 @@ namespace ComponentSpace.RegistryToolkit
 			int result = RegQueryValueEx(
 				hKey,
 				valueName,
-				0,
+				IntPtr.Zero,
 				out valueType,
 				null, 
 				ref valueDataLength);
@@ -267,7 +267,7 @@ namespace ComponentSpace.RegistryToolkit
 			result = RegQueryValueEx(
 				hKey,
 				valueName,
-				0,
+				IntPtr.Zero,
 				out valueType,
 				valueData,
 				ref valueDataLength);
